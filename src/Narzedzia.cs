@@ -2,7 +2,7 @@ using System;
 using System.Data.SqlClient;
 using System.IO;
 using ICSharpCode.SharpZipLib.Zip;
-using ICSharpCode.SharpZipLib.Checksums;
+using ICSharpCode.SharpZipLib.Checksum;
 using ICSharpCode.SharpZipLib.Core;
 using System.Collections.Generic;
 using Rebex.Net;

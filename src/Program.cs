@@ -4,7 +4,7 @@ using System.Data.SqlClient;
 using System.Text;
 using System.IO;
 using ICSharpCode.SharpZipLib.Zip;
-using ICSharpCode.SharpZipLib.Checksums;
+using ICSharpCode.SharpZipLib.Checksum;
 using ICSharpCode.SharpZipLib.Core;
 using System.Collections.Generic;
 using System.Net.Mail;
