@@ -21,11 +21,10 @@ namespace SQLBackup
 
             TextWriter writer = null;
 
-            // Execution goes on here; with no argument, args[0] below throws and the first catch
-            // reports it.
             if (args.Length < 1)
             {
                 Console.WriteLine("[BŁĄD] Wskaż plik konfiguracyjny");
+                return;
             }
 
             Dictionary<string, string> Ustawienia = new Dictionary<string, string>();
@@ -52,10 +51,9 @@ namespace SQLBackup
                 parametry.ForEach(delegate(string wiersz)
                                             {
                                                 char[] SeparatorWartosci = { '=' };
-                                                // Only the first two parts are kept, so a value
-                                                // containing '=' is cut at its first '='. Lines
-                                                // without '=' are ignored.
-                                                var dane = wiersz.Split(SeparatorWartosci);
+                                                // Only the first '=' separates the key from the
+                                                // value. Lines without '=' are ignored.
+                                                var dane = wiersz.Split(SeparatorWartosci, 2);
                                                 if (dane.Length > 1)
                                                     Ustawienia.Add(dane[0], dane[1]);
 
