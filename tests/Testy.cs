@@ -61,7 +61,7 @@ namespace SQLBackup.Testy
             foreach (var wiersz in File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../BackEnd.ini")).Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries).Concat(ustawienia))
             {
                 var dane = wiersz.Split(new[] { '=' }, 2);
-                wartosci[dane[0]] = dane[1].Replace("/tmp/backend/", folder + "/").Replace(folder + "/ftp", "/tmp/backend/ftp");
+                wartosci[dane[0]] = dane[1].Replace("/tmp/backend/", folder + "/");
             }
             wartosci["FTP_Katalog"] = "/" + test;
             File.WriteAllText(folder + "/BackEnd.ini", String.Join("\r\n", wartosci.Select(w => w.Key + "=" + w.Value)));
