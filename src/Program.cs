@@ -39,6 +39,7 @@ namespace SQLBackup
                 TextReader tr = File.OpenText(args[0]);
 
                 var odczyt = tr.ReadToEnd();
+                tr.Close();
                 // Only CRLF separates lines; a file with bare LF line endings reads as one long
                 // line.
                 string[] SeparatorWiersza = { "\r\n" };
@@ -58,7 +59,6 @@ namespace SQLBackup
                                                     Ustawienia.Add(dane[0], dane[1]);
 
                                             });
-                tr.Close();
                 writer = File.CreateText(Ustawienia["PlikLogu"]);
             }
             catch (Exception ex)
@@ -224,10 +224,11 @@ namespace SQLBackup
             catch (Exception sqlException)
             {
                 // Any failure in backup, archive, upload or mail lands here and stops all further
-                // work. The stack trace goes to the console, the report and the log file.
-                Narzedzia.Raportuj(Raport, String.Format("{0}\t{1}", DateTime.Now, "[BŁĄD] " + sqlException.StackTrace));
+                // work. The message and the stack trace go to the console, the report and the log
+                // file.
+                Narzedzia.Raportuj(Raport, String.Format("{0}\t{1}", DateTime.Now, "[BŁĄD] " + sqlException.ToString()));
                 if(writer != null)
-                    writer.WriteLine(String.Format("{0}\t{1}", DateTime.Now, "[BŁĄD] " + sqlException.StackTrace));
+                    writer.WriteLine(String.Format("{0}\t{1}", DateTime.Now, "[BŁĄD] " + sqlException.ToString()));
             }
             if (writer != null)
             {
