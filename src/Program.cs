@@ -153,10 +153,9 @@ namespace SQLBackup
 
                             if (Ustawienia.ContainsKey("KopiujPliki_Sciezka") && !String.IsNullOrEmpty(Ustawienia["KopiujPliki_Sciezka"]) && Directory.Exists(Ustawienia["KopiujPliki_Sciezka"]))
                             {
-                                // File.Copy without the overwrite flag throws if the target
-                                // exists. The exception ends the loop, so the remaining databases
-                                // are skipped.
-                                File.Copy(Ustawienia["FolderTymczasowy"] + "\\" + NazwaPliku + ".zip", Ustawienia["KopiujPliki_Sciezka"] + "\\" + NazwaPliku + ".zip");
+                                // A file of the same name from an earlier run on the same day is
+                                // overwritten.
+                                File.Copy(Ustawienia["FolderTymczasowy"] + "\\" + NazwaPliku + ".zip", Ustawienia["KopiujPliki_Sciezka"] + "\\" + NazwaPliku + ".zip", true);
                             }
 
                         }
@@ -172,7 +171,7 @@ namespace SQLBackup
                             if (Ustawienia.ContainsKey("KopiujPliki_Sciezka") && !String.IsNullOrEmpty(Ustawienia["KopiujPliki_Sciezka"]) && Directory.Exists(Ustawienia["KopiujPliki_Sciezka"]))
                             {
                                 Narzedzia.Raportuj(Raport, String.Format("{0}\t{1}", DateTime.Now.ToString(), "Kopiowanie pliku: " + BazaDanych));
-                                File.Copy(Ustawienia["FolderTymczasowy"] + "\\" + NazwaPliku + ".bak", Ustawienia["KopiujPliki_Sciezka"] + "\\" + NazwaPliku + ".bak");
+                                File.Copy(Ustawienia["FolderTymczasowy"] + "\\" + NazwaPliku + ".bak", Ustawienia["KopiujPliki_Sciezka"] + "\\" + NazwaPliku + ".bak", true);
                             }
                         }
                         // The .bak is always removed from the temporary folder once it has been

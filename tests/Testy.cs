@@ -147,6 +147,7 @@ namespace SQLBackup.Testy
             Assert.Equal(new[] { "testjedna_" + Dzis + ".bak" }, Pliki("/tmp/backend/ftp/jedna"));
             Assert.Equal("[('testjedna',)]", Python(Bak, "/tmp/backend/testy/jedna/kopie/testjedna_" + Dzis + ".bak"));
             Assert.Empty(Pliki("/tmp/backend/testy/jedna/tymczasowe"));
+            Assert.DoesNotContain("[BŁĄD]", Uruchom("mono", Program, "/tmp/backend/testy/jedna/BackEnd.ini"));
         }
 
         [Fact]
