@@ -30,6 +30,8 @@ namespace SQLBackup
 
                 ZipEntry entry = new ZipEntry(PlikZrodlowy);
                 entry.DateTime = DateTime.Now;
+                // AES-256 rather than the weak legacy zip encryption.
+                entry.AESKeySize = 256;
                 zipstream.PutNextEntry(entry);
 
                 using (FileStream fs = File.OpenRead(String.Format("{0}\\{1}", SciezkaDocelowa, PlikZrodlowy)))

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
+using ICSharpCode.SharpZipLib.Zip;
 using Xunit;
 
 namespace SQLBackup.Testy
@@ -106,11 +107,18 @@ namespace SQLBackup.Testy
         }
 
         [Fact]
-        public void Archiwum_WymagaHaslaIZawieraKopie()
+        public void Archiwum_WymagaHaslaAesIZawieraKopie()
         {
-            string kod = "import sqlite3,sys,zipfile\nz=zipfile.ZipFile(sys.argv[1]); n=z.namelist()\ntry: z.read(n[0]); print('bez hasla')\nexcept RuntimeError: pass\n"
-                + "open('/tmp/backend/test.bak','wb').write(z.read(n[0], pwd=b'tajne')); print(n, sqlite3.connect('/tmp/backend/test.bak').execute('select nazwa from towary').fetchall())";
-            Assert.Equal(String.Format("['testlista1_{0}.bak'] [('testlista1',)]", Dzis), Python(kod, String.Format("/tmp/backend/ftp/pelna/testlista1_{0}.zip", Dzis)));
+            using (var zip = new ZipFile(String.Format("/tmp/backend/ftp/pelna/testlista1_{0}.zip", Dzis)))
+            {
+                Assert.Equal(new[] { "testlista1_" + Dzis + ".bak" }, zip.Cast<ZipEntry>().Select(w => w.Name).ToArray());
+                Assert.Equal(256, zip[0].AESKeySize);
+                Assert.ThrowsAny<Exception>(() => zip.GetInputStream(zip[0]).ReadByte());
+                zip.Password = "tajne";
+                using (var plik = File.Create("/tmp/backend/test.bak"))
+                    zip.GetInputStream(zip[0]).CopyTo(plik);
+            }
+            Assert.Equal("[('testlista1',)]", Python(Bak, "/tmp/backend/test.bak"));
         }
 
         [Fact]
