@@ -83,7 +83,7 @@ namespace SQLBackup.Testy
         public class PelnaKopia
         {
             public string Konsola = Kopia("pelna", new[] { "testlista1", "testlista2", "testlista3" },
-                "SQL_ZapytanieListaBaz=SELECT name AS NazwaBazy FROM sys.databases WHERE name IN ('testlista1', 'testlista2')");
+                "SQL_ZapytanieListaBaz=SELECT name AS NazwaBazy FROM sys.databases WHERE name = 'testlista1' OR name = 'testlista2'");
             public string[] Raport { get { return Konsola.Split('\n').Where(l => l.Contains("\t")).ToArray(); } }
         }
 
