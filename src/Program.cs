@@ -220,14 +220,14 @@ namespace SQLBackup
                     message = null;
                 }
             }
-            catch (Exception sqlException)
+            catch (Exception ex)
             {
                 // Any failure in backup, archive, upload or mail lands here and stops all further
                 // work. The message and the stack trace go to the console, the report and the log
                 // file.
-                Narzedzia.Raportuj(Raport, String.Format("{0}\t{1}", DateTime.Now, "[BŁĄD] " + sqlException.ToString()));
+                Narzedzia.Raportuj(Raport, String.Format("{0}\t{1}", DateTime.Now, "[BŁĄD] " + ex.ToString()));
                 if(writer != null)
-                    writer.WriteLine(String.Format("{0}\t{1}", DateTime.Now, "[BŁĄD] " + sqlException.ToString()));
+                    writer.WriteLine(String.Format("{0}\t{1}", DateTime.Now, "[BŁĄD] " + ex.ToString()));
             }
             if (writer != null)
             {
