@@ -211,13 +211,10 @@ namespace SQLBackup
                     // SMTP_Port must parse as an integer, or Convert.ToInt32 throws and no mail is
                     // sent.
                     SmtpClient client = new SmtpClient(Ustawienia["SMTP_Adres"], Convert.ToInt32(Ustawienia["SMTP_Port"]));
-                    CredentialCache tpp = new CredentialCache();
                     NetworkCredential smtpCredential = new NetworkCredential(Ustawienia["SMTP_Uzytkownik"], Ustawienia["SMTP_Haslo"]);
-                    tpp.Add(Ustawienia["SMTP_Adres"], Convert.ToInt32(Ustawienia["SMTP_Port"]), "Basic", smtpCredential);
                     client.Credentials = smtpCredential;
                     client.Send(message);
                     message.Dispose();
-                    message = null;
                 }
             }
             catch (Exception ex)
