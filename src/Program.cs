@@ -141,7 +141,7 @@ namespace SQLBackup
                         if (Ustawienia["ZIP_TworzArchiwum"].Equals("1"))
                         {
                             Narzedzia.Raportuj(Raport, String.Format("{0}\t{1}", DateTime.Now.ToString(), "Tworzenie archiwum: " + BazaDanych));
-                            Narzedzia.Spakuj(NazwaPliku + ".bak", NazwaPliku + ".zip", String.Format(Ustawienia["FolderTymczasowy"]), Ustawienia["ZIP_HasloZabezpieczajace"]);
+                            Narzedzia.Spakuj(NazwaPliku + ".bak", NazwaPliku + ".zip", Ustawienia["FolderTymczasowy"], Ustawienia["ZIP_HasloZabezpieczajace"]);
 
                             // This entry is logged even when FTP upload is turned off.
                             Narzedzia.Raportuj(Raport, String.Format("{0}\t{1}", DateTime.Now.ToString(), "Wysyłanie na serwer: " + BazaDanych));
