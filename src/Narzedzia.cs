@@ -2,6 +2,7 @@ using System;
 using System.Data.SqlClient;
 using System.IO;
 using ICSharpCode.SharpZipLib.Zip;
+using ICSharpCode.SharpZipLib.Zip.Compression;
 using ICSharpCode.SharpZipLib.Checksum;
 using ICSharpCode.SharpZipLib.Core;
 using System.Collections.Generic;
@@ -24,8 +25,7 @@ namespace SQLBackup
         {
             using (ZipOutputStream zipstream = new ZipOutputStream(File.Create(String.Format("{0}\\{1}", SciezkaDocelowa, PlikArchiwum))))
             {
-                // Level 9 is the highest compression SharpZipLib offers.
-                zipstream.SetLevel(9);
+                zipstream.SetLevel(Deflater.BEST_COMPRESSION);
                 zipstream.Password = Haslo;
 
                 ZipEntry entry = new ZipEntry(PlikZrodlowy);
